@@ -9,13 +9,13 @@ namespace CodeClipWindows.Services
         void SaveSettings(AppSettings settings);
 
         // Pairing
-        string GetPairingId();
+        string? GetPairingId();
         /// <summary>
         /// Pairing data is stored both as a bare id and as a full record; keep the two consistent
         /// when saving.
         /// </summary>
         void SavePairingId(string pairingId);
-        PairingData GetPairingData();
+        PairingData? GetPairingData();
         void SavePairingData(PairingData pairingData);
         /// <summary>
         /// Clears the stored pairing, so the phone has to pair again by QR code.
@@ -23,15 +23,15 @@ namespace CodeClipWindows.Services
         void ClearPairingData();
 
         // MQTT Credentials
-        MqttCredentials GetMqttCredentials();
+        MqttCredentials? GetMqttCredentials();
         void SaveMqttCredentials(MqttCredentials credentials);
 
         // MQTT Broker
-        MqttBrokerConfig GetBrokerConfig();
+        MqttBrokerConfig? GetBrokerConfig();
         void SaveBrokerConfig(MqttBrokerConfig config);
 
         // v1.8.1 - 埋点 install_id
-        string GetInstallId();
+        string? GetInstallId();
         /// <summary>
         /// The install id identifies this installation in metric events and should stay stable once
         /// saved.
@@ -39,7 +39,7 @@ namespace CodeClipWindows.Services
         void SaveInstallId(string installId);
 
         // v1.8.1 - 埋点写入令牌
-        string GetMetricsIngestToken();
+        string? GetMetricsIngestToken();
         /// <summary>
         /// Token that authorises sending metric events.
         /// </summary>
