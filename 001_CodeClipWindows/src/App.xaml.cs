@@ -428,10 +428,11 @@ public partial class App : Application
         services.AddTransient<SettingsWindow>();
     }
 
-    protected override async void OnExit(ExitEventArgs e)
+    protected override void OnExit(ExitEventArgs e)
     {
-        if (_metricsService != null)
-            await _metricsService.StopAsync();
+        // Waited on, not awaited: the dispatcher shuts down once OnExit returns, so a continuation
+        // would never run.
+        _metricsService?.StopAsync().Wait();
 
         _mqttClientService?.DisconnectAsync().Wait();
         _trayIconHost?.Dispose();
