@@ -56,7 +56,10 @@ public class MqttClientService : IMqttClientService
             .Build();
         try
         {
-            await _client.ConnectAsync(options).ConfigureAwait(false);
+            // MQTTnet 5 answers a refused connection (bad credentials, say) with a result, not an exception.
+            var result = await _client.ConnectAsync(options).ConfigureAwait(false);
+            if (result.ResultCode != MqttClientConnectResultCode.Success)
+                throw new InvalidOperationException($"Connection refused: {result.ResultCode}");
             _metricsService.Emit(MetricEventNames.MqttConnectSuccess);
         }
         catch (Exception ex)
