@@ -147,4 +147,21 @@ public class AppServicesTests : IAsyncLifetime
         Assert.Contains("\"copy_method\":\"auto\"", body);
         Assert.DoesNotContain("\"reason\"", body);
     }
+
+    [Fact]
+    public void Log_AppendsOnlyWhileLoggingIsEnabled()
+    {
+        var logPath = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CodeClip", "codeclip.log");
+        var logger = new FileLoggingService(_config);
+        var marker = Guid.NewGuid().ToString();
+
+        logger.Log("disabled " + marker);
+        _config.Settings.LoggingEnabled = true;
+        logger.Log("enabled " + marker);
+
+        var log = File.ReadAllText(logPath);
+        Assert.Contains("enabled " + marker, log);
+        Assert.DoesNotContain("disabled " + marker, log);
+    }
 }

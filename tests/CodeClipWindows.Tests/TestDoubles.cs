@@ -14,7 +14,9 @@ internal class InMemoryConfigService : IConfigService
     public string? IngestToken { get; set; }
     public string? InstallId { get; set; }
 
-    public AppSettings GetSettings() => new();
+    public AppSettings Settings { get; } = new();
+
+    public AppSettings GetSettings() => Settings;
     public void SaveSettings(AppSettings settings) => throw new NotSupportedException();
     public string? GetPairingId() => throw new NotSupportedException();
     public void SavePairingId(string pairingId) => throw new NotSupportedException();

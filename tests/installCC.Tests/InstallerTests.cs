@@ -100,5 +100,12 @@ public class InstallerTests
 
         Assert.Null(_config.GetPairingData());
         Assert.Null(_config.GetPairingId());
+
+        // A bare id of another pairing leaves no record that disagrees with it.
+        _config.SavePairingData(pairing);
+        _config.SavePairingId("pairing-2");
+
+        Assert.Equal("pairing-2", _config.GetPairingId());
+        Assert.Null(_config.GetPairingData());
     }
 }
