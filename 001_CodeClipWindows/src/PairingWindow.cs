@@ -69,11 +69,7 @@ namespace CodeClipWindows
             _loggingService.Log($"Subscribing to pairing topic: {topic}");
             
             // Reconnect with the new pairing topic so we can receive the phone's response
-            _ = Task.Run(async () => 
-            {
-                await _mqttClientService.DisconnectAsync();
-                await _mqttClientService.ConnectAsync(topic);
-            });
+            _ = Task.Run(() => _mqttClientService.ReconnectWithTopicAsync(topic));
         }
 
         private void DisplayQrCode(PairingData pairingData)
