@@ -202,7 +202,7 @@ public partial class App : Application
             }
 
             // Decrypt new protocol
-            var aad = $"{message.Version}||{message.PairingId}|{message.Timestamp}";
+            var aad = $"{message.Version}|{message.PairingId}|{message.Timestamp}";
             SafeLog("Built AAD: " + aad);
 
             string plaintextJson;

@@ -79,7 +79,7 @@ public class AppServicesTests : IAsyncLifetime
         const string pairingId = "3f2b8c1e-pairing";
         const long ts = 1765600000;
         var (nonce, ciphertext, tag) = Encrypt(
-            JsonSerializer.Serialize(new { type = "CODE", code = "482913" }), _crypto.KeyToBytes(key), $"1||{pairingId}|{ts}");
+            JsonSerializer.Serialize(new { type = "CODE", code = "482913" }), _crypto.KeyToBytes(key), $"1|{pairingId}|{ts}");
         var wireJson = JsonSerializer.Serialize(new { v = 1, pairing_id = pairingId, ts, nonce, ciphertext, tag });
 
         using var phone = new MqttClientFactory().CreateMqttClient();
@@ -94,7 +94,7 @@ public class AppServicesTests : IAsyncLifetime
         // Read back as App.OnMqttMessageReceived does.
         var message = JsonSerializer.Deserialize<MqttPayload>(payload)!;
         var plaintext = _crypto.Decrypt(message.Ciphertext, message.Tag, message.Nonce,
-            $"{message.Version}||{message.PairingId}|{message.Timestamp}", _crypto.KeyToBytes(key));
+            $"{message.Version}|{message.PairingId}|{message.Timestamp}", _crypto.KeyToBytes(key));
         var decrypted = JsonSerializer.Deserialize<DecryptedPayload>(plaintext)!;
         Assert.Equal(("CODE", "482913"), (decrypted.Type, decrypted.Code));
         await service.DisconnectAsync();
@@ -120,12 +120,12 @@ public class AppServicesTests : IAsyncLifetime
     public void Decrypt_Throws_ForAnotherPairingIdInTheAad_AndForAnotherKey()
     {
         var key = _crypto.KeyToBytes(_crypto.GenerateEncryptionKey());
-        var (nonce, ciphertext, tag) = Encrypt("{\"type\":\"CODE\",\"code\":\"1234\"}", key, "1||pairing-a|100");
+        var (nonce, ciphertext, tag) = Encrypt("{\"type\":\"CODE\",\"code\":\"1234\"}", key, "1|pairing-a|100");
 
-        Assert.Equal("{\"type\":\"CODE\",\"code\":\"1234\"}", _crypto.Decrypt(ciphertext, tag, nonce, "1||pairing-a|100", key));
-        Assert.ThrowsAny<CryptographicException>(() => _crypto.Decrypt(ciphertext, tag, nonce, "1||pairing-b|100", key));
+        Assert.Equal("{\"type\":\"CODE\",\"code\":\"1234\"}", _crypto.Decrypt(ciphertext, tag, nonce, "1|pairing-a|100", key));
+        Assert.ThrowsAny<CryptographicException>(() => _crypto.Decrypt(ciphertext, tag, nonce, "1|pairing-b|100", key));
         Assert.ThrowsAny<CryptographicException>(() =>
-            _crypto.Decrypt(ciphertext, tag, nonce, "1||pairing-a|100", _crypto.KeyToBytes(_crypto.GenerateEncryptionKey())));
+            _crypto.Decrypt(ciphertext, tag, nonce, "1|pairing-a|100", _crypto.KeyToBytes(_crypto.GenerateEncryptionKey())));
     }
 
     [Fact]
