@@ -45,7 +45,7 @@ public partial class App : Application
         _cryptoService = _serviceProvider.GetRequiredService<ICryptoService>();
         _metricsService = _serviceProvider.GetRequiredService<IMetricsService>();
         _metricsService.Start();
-        _metricsService.Emit("win_launch", new MetricEventProps
+        _metricsService.Emit(MetricEventNames.WinLaunch, new MetricEventProps
         {
             Network = GetNetworkType()
         });
@@ -215,7 +215,7 @@ public partial class App : Application
                 plaintextJson = _cryptoService.Decrypt(message.Ciphertext, message.Tag, message.Nonce, aad, keyBytes);
                 sw.Stop();
                 SafeLog("Decryption successful.");
-                _metricsService?.Emit("decrypt_success", new MetricEventProps
+                _metricsService?.Emit(MetricEventNames.DecryptSuccess, new MetricEventProps
                 {
                     LatencyMs = sw.ElapsedMilliseconds
                 });
@@ -224,7 +224,7 @@ public partial class App : Application
             {
                 sw.Stop();
                 SafeLog($"Decryption failed: {ex.GetType().Name}: {ex.Message}. Discarding message.");
-                _metricsService?.Emit("decrypt_fail", new MetricEventProps
+                _metricsService?.Emit(MetricEventNames.DecryptFail, new MetricEventProps
                 {
                     Reason = ex.Message,
                     ErrorCode = ex.GetType().Name,
@@ -386,7 +386,7 @@ public partial class App : Application
         try
         {
             clipboardService.SetText(code);
-            _metricsService?.Emit("clipboard_copy_success", new MetricEventProps
+            _metricsService?.Emit(MetricEventNames.ClipboardCopySuccess, new MetricEventProps
             {
                 CopyMethod = copyMethod
             });
@@ -400,7 +400,7 @@ public partial class App : Application
         catch (Exception ex)
         {
             SafeLog($"Clipboard copy failed: {ex.Message}");
-            _metricsService?.Emit("clipboard_copy_fail", new MetricEventProps
+            _metricsService?.Emit(MetricEventNames.ClipboardCopyFail, new MetricEventProps
             {
                 Reason = ex.Message,
                 ErrorCode = ex.GetType().Name,
