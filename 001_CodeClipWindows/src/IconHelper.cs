@@ -57,12 +57,12 @@ namespace CodeClipWindows
             // Approach 2: Load Resource\icon.ico from output directory as fallback
             try
             {
-                var outputDir = System.IO.Path.Combine(System.AppContext.BaseDirectory, "Resource", "icon.ico");
-                if (System.IO.File.Exists(outputDir))
+                var iconPath = System.IO.Path.Combine(System.AppContext.BaseDirectory, "Resource", "icon.ico");
+                if (System.IO.File.Exists(iconPath))
                 {
                     // The file stream is disposed when the method returns; the icon is built from
                     // it before that happens.
-                    using var stream = System.IO.File.OpenRead(outputDir);
+                    using var stream = System.IO.File.OpenRead(iconPath);
                     return new System.Drawing.Icon(stream);
                 }
             }
