@@ -280,10 +280,8 @@ public partial class App : Application
     {
         SafeLog($"Handling PAIRING_OK. Message: {decryptedPayload.Message}");
 
-        _pairingService!.GetCurrentPairing();
-
         // Mark as paired - Phase 2 of two-phase handshake
-        _pairingService.MarkAsPaired();
+        _pairingService!.MarkAsPaired();
 
         // Dispatch notification and pairing window close to UI thread
         var notificationService = _serviceProvider.GetRequiredService<INotificationService>();
